@@ -1,0 +1,70 @@
+using System;
+using System.Text;
+
+namespace PeldeNo
+{
+    public class SyoboiNet
+    {
+        #region POSTの値取得
+
+        /// <summary>
+        /// POSTの本文から値を取得する (デフォルトのエンコーディング(EUC-JP)を取得)
+        /// </summary>
+        /// <param name="body">本文</param>
+        /// <param name="key">キー</param>
+        /// <returns>対応した値</returns>
+        public static string GetPostParam( string body , string key )
+        {
+            return GetPostParam( body , key , Encoding.GetEncoding( "EUC-JP" ) );
+        }
+
+        /// <summary>
+        /// POSTの本文から値を取得する
+        /// </summary>
+        /// <param name="body">本文</param>
+        /// <param name="key">キー</param>
+        /// <returns>対応した値</returns>
+        public static string GetPostParam( string body , string key , System.Text.Encoding enc )
+        {
+            // メッセージ本文から対応する文字列を取得
+            System.Text.RegularExpressions.Match match = new System.Text.RegularExpressions.Regex( key + "=([^&]*)" ).Match( body );
+            if ( match.Length != 0 )
+            {
+                // 取得したメッセージをデコード
+                string param = match.Groups[1].Value;
+                // エンコーディングは関係なく、(バイト配列上)1バイトづつのコピー＆変換
+                byte[] bRet = System.Text.Encoding.Default.GetBytes( param );
+                int wk = 0;
+                int retInd = 0;
+                // The loop runs over the character count, which only lines up with the byte
+                // indexes when every character is one byte in the default encoding.
+                for ( wk = 0 ; wk < param.Length ; wk ++ )
+                {
+                    if ( bRet[ wk ] == '%' )
+                    {
+                        // '%ＸＸ'を機種依存文字(１バイトコード等も含む)に変換し	
+                        bRet[ retInd ] = System.Convert.ToByte( param.Substring( wk + 1 , 2 ) , 16 );
+                        wk += 2;
+                    }
+                    else if ( bRet[ wk ] == '+' )
+                    {
+                        // '+'を半角スペースに変換する
+                        bRet[ retInd ] = (byte) ' ';
+                    }
+                    else
+                    {
+                        // '%'と'+'以外はそのままコピー
+                        bRet[ retInd ] = bRet[ wk ];
+                    }
+                    retInd++;
+                }
+
+                // もう一度取得したバイト配列をエンコードする
+                return enc.GetString( bRet , 0 , retInd );
+            }
+
+            return "";
+        }
+        #endregion
+    }
+}
