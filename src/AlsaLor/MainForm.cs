@@ -112,6 +112,8 @@ namespace AlsaLor
 			Settings.PopupHotKey = 0;
 			Settings.PopupHotKeyMod = 0;
 			Settings.PopupOpacity = 0;
+			Settings.UserID = "";
+			Settings.WindowSize = Size;
 
 			cal = new AlsazaCalAg();
 			cal.Servers = Settings.Servers;
