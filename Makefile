@@ -12,6 +12,10 @@ run: stubs
 	dotnet build src/AlsaLor.csproj
 	{ (cd $(APP) && env $(STUBENV) mono AlsaLor.exe); kill $$$$; } & exec python3 stubs/calserver.py stubs/schedule.txt
 
-stubs:
+stubs: stubs/lib/libuser32.so stubs/lib/libwinmm.so
+
+stubs/lib/lib%.so: stubs/%.c
+	mkdir -p stubs/lib
+	gcc -shared -fPIC -o $@ $<
 
 .PHONY: test run stubs

@@ -529,7 +529,8 @@ namespace AlsaLor
 				if (Settings.ShowPopup)
 				{
 					ShowPopup(false);
-					PeldeNo.Syoboi.PlaySound(Settings.SoundNotify, false);
+					if (Settings.PlaySound)
+						PeldeNo.Syoboi.PlaySound(Settings.SoundNotify, false);
 				}
 				ResetView();
 				nextCheckTime = GetNextCheckTime();
@@ -614,13 +615,15 @@ namespace AlsaLor
 				else
 				{
 					ShowPopup2(alertWindow, alertList);
-					PeldeNo.Syoboi.PlaySound(Settings.SoundAlert, false);
+					if (sound && Settings.PlaySound)
+						PeldeNo.Syoboi.PlaySound(Settings.SoundAlert, false);
 				}
 			}
 			else
 			{
 				ShowPopup2(alertWindow, alertList);
-				PeldeNo.Syoboi.PlaySound(Settings.SoundAlert, false);
+				if (sound && Settings.PlaySound)
+					PeldeNo.Syoboi.PlaySound(Settings.SoundAlert, false);
 			}
 		}
 

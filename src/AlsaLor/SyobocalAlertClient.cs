@@ -152,9 +152,10 @@ namespace AlsaLor
                         }
                         catch (SocketException e)
                         {
-                            // 10060 is the Windows timeout code; a timeout is normal idling and
-                            // publishes lastRecvSerial to AlertSerial before waiting again.
-                            if (e.ErrorCode == 10060) /* Windowsのtimeout */
+                            // 10060 is the Windows timeout code and 10035 (WouldBlock) Mono's; a
+                            // timeout is normal idling and publishes lastRecvSerial to AlertSerial
+                            // before waiting again.
+                            if (e.ErrorCode == 10060 || e.ErrorCode == 10035) /* Windows / Monoのtimeout */
                             {
                                 AlertSerial = lastRecvSerial;
                                 continue;
@@ -164,9 +165,9 @@ namespace AlsaLor
                                 throw e;
                             }
                         }
-                        // A zero-byte read means the server closed the connection, but this loop
-                        // keeps going until the 90-second limit ends it.
-                        if (recv == 0) continue;
+                        // A zero-byte read means the server closed the connection, so the loop
+                        // is left and the socket closed and reopened.
+                        if (recv == 0) break;
                         tickStart = Environment.TickCount;
 
                         idx += recv;
