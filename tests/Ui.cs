@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -43,6 +45,30 @@ namespace AlsaLor.Tests
 			return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
 		}
 
+		/// <summary>
+		/// MainForm はスレッドに名前を付けるので、フォームごとに新しい STA スレッドで動かす
+		/// </summary>
+		public static void Run(Action body)
+		{
+			ExceptionDispatchInfo error = null;
+			Thread t = new Thread(delegate()
+			{
+				try
+				{
+					body();
+				}
+				catch (Exception e)
+				{
+					error = ExceptionDispatchInfo.Capture(e);
+				}
+			});
+			t.SetApartmentState(ApartmentState.STA);
+			t.Start();
+			t.Join();
+			if (error != null)
+				error.Throw();
+		}
+
 		/// <summary>設定ファイルのない状態で MainForm を作る</summary>
 		public static MainForm NewMainForm()
 		{
@@ -53,6 +79,55 @@ namespace AlsaLor.Tests
 		public static MenuItem Menu(Form f, int top, int sub)
 		{
 			return f.Menu.MenuItems[top].MenuItems[sub];
+		}
+
+		public static ProgItem Prog(DateTime start, DateTime end)
+		{
+			ProgItem p = new ProgItem();
+			p.StTime = start;
+			p.EdTime = end;
+			p.Title = "番組";
+			p.ChName = "ch";
+			p.SubTitle = p.Count = p.ProgComment = "";
+			return p;
+		}
+
+		public static AlertMessage Alert(string type, string message)
+		{
+			AlertMessage am = new AlertMessage();
+			am.Type = type;
+			am.Message = message;
+			am.Time = DateTime.Now;
+			return am;
+		}
+
+		[DllImport("libc")]
+		static extern int dup(int fd);
+		[DllImport("libc")]
+		static extern int dup2(int fd, int fd2);
+		[DllImport("libc")]
+		static extern int open(string path, int flags, int mode);
+		[DllImport("libc")]
+		static extern int close(int fd);
+
+		/// <summary>stubs/ の代役が標準エラーに書く行を集める</summary>
+		public static string CaptureStderr(Action action)
+		{
+			string path = Path.GetTempFileName();
+			int saved = dup(2);
+			int fd = open(path, 0x241, 420);	// O_WRONLY | O_CREAT | O_TRUNC, 0644
+			dup2(fd, 2);
+			close(fd);
+			try
+			{
+				action();
+			}
+			finally
+			{
+				dup2(saved, 2);
+				close(saved);
+			}
+			return File.ReadAllText(path);
 		}
 	}
 }
