@@ -52,11 +52,9 @@ namespace AlsaLor.Tests
 					}
 				}
 			}
-			catch (SocketException)
+			catch (Exception)
 			{
-			}
-			catch (ObjectDisposedException)
-			{
+				// 止められたか、用意した応答を使い切った
 			}
 		}
 

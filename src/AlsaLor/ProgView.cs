@@ -130,11 +130,12 @@ namespace AlsaLor
                     }
                     if (p.SubTitle != "")
                     {
-                        // A subtitle starting with "^" replaces the whole title. Substring(0, 1)
-                        // is only reached once the subtitle is known to be non-empty.
+                        // A subtitle starting with "^" replaces the whole title, without the
+                        // caret. Substring(0, 1) is only reached once the subtitle is known to be
+                        // non-empty.
                         if (p.SubTitle.Substring(0, 1) == "^")
                         {
-                            title = p.SubTitle;
+                            title = p.SubTitle.Substring(1);
                         }
                         else
                         {
@@ -641,9 +642,9 @@ namespace AlsaLor
 				}
 				
             }
-            // This only runs when the latest end time has a non-zero millisecond part, so with
-            // whole-second times the last group's hour rows are never given columns.
-            if (maxEntTime.Millisecond != 0)
+            // The last group is never closed inside the loop, so once any programme was placed
+            // its hour rows get their column count here.
+            if (List.Count != 0)
             {
                 //最後の時間
                 hourColumn = (int)(maxEntTime.AddMilliseconds(-1) - this.startTime).TotalHours;
