@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
@@ -79,6 +80,45 @@ namespace AlsaLor.Tests
 		public static MenuItem Menu(Form f, int top, int sub)
 		{
 			return f.Menu.MenuItems[top].MenuItems[sub];
+		}
+
+		/// <summary>
+		/// モーダルで開くダイアログを、表示されてから操作する。act の例外は閉じた後に Check で投げる。
+		/// </summary>
+		public static DialogDriver OnDialog<T>(Action<T> act) where T : Form
+		{
+			DialogDriver driver = new DialogDriver();
+			System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
+			t.Interval = 200;
+			t.Tick += delegate
+			{
+				T d = Application.OpenForms.OfType<T>().FirstOrDefault();
+				if (d == null || !d.Visible)
+					return;
+				t.Stop();
+				try
+				{
+					act(d);
+				}
+				catch (Exception e)
+				{
+					driver.Error = ExceptionDispatchInfo.Capture(e);
+					d.Close();
+				}
+			};
+			t.Start();
+			return driver;
+		}
+
+		public class DialogDriver
+		{
+			public ExceptionDispatchInfo Error;
+
+			public void Check()
+			{
+				if (Error != null)
+					Error.Throw();
+			}
 		}
 
 		public static ProgItem Prog(DateTime start, DateTime end)
