@@ -110,6 +110,7 @@ class AlertServer:
         self.lock = threading.Lock()
         self.listener = socket.create_server(("127.0.0.1", port))
         threading.Thread(target=self.accept_loop, daemon=True).start()
+        threading.Thread(target=self.keep_alive, daemon=True).start()
 
     def accept_loop(self):
         while True:
@@ -118,19 +119,29 @@ class AlertServer:
                 self.clients.append(conn)
             log("alert client connected from %s:%d" % addr)
 
+    def keep_alive(self):
+        """The client drops a connection that has been quiet for 90 s, so a line goes out every 60 s."""
+        while True:
+            time.sleep(60)
+            with self.lock:
+                self.write("0,%s,type=keepalive\r\n" % datetime.datetime.now().strftime("%Y%m%d%H%M%S"))
+
     def send(self, type_, message, link=""):
         with self.lock:
             self.serial += 1
             line = "%d,%s,type=%s&message=%s&link=%s\r\n" % (
                 self.serial, datetime.datetime.now().strftime("%Y%m%d%H%M%S"), type_,
                 urllib.parse.quote(message, safe=""), urllib.parse.quote(link, safe=""))
-            for conn in list(self.clients):
-                try:
-                    conn.sendall(line.encode("ascii"))
-                except OSError:
-                    self.clients.remove(conn)
-                    conn.close()
+            self.write(line)
             log("alert %s to %d client(s)" % (line.strip(), len(self.clients)))
+
+    def write(self, line):
+        for conn in list(self.clients):
+            try:
+                conn.sendall(line.encode("ascii"))
+            except OSError:
+                self.clients.remove(conn)
+                conn.close()
 
 
 def watch(path, alerts):

@@ -33,48 +33,39 @@ namespace AlsaLor.Tests
 		[Fact]
 		public void OptionsShowSettingsWriteBackOnOkAndLeaveThemOnCancel()
 		{
-			Ui.Run(delegate
+			Ui.WithMainForm(delegate(MainForm f)
 			{
-				MainForm f = Ui.NewMainForm();
-				f.Show();
-				try
+				Color boxColor = f.Settings.Colors.GraphBoxColor.Value;
+				string shownLoc = null, shownUser = null;
+				Ui.DialogDriver driver = Ui.OnDialog<ConfigForm>(delegate(ConfigForm d)
 				{
-					Color boxColor = f.Settings.Colors.GraphBoxColor.Value;
-					string shownLoc = null, shownUser = null;
-					Ui.DialogDriver driver = Ui.OnDialog<ConfigForm>(delegate(ConfigForm d)
-					{
-						shownLoc = Control<ComboBox>(d, "PopupLoc").Text;
-						shownUser = Control<TextBox>(d, "userID").Text;
-						ChangeOptions(d, f);
-						Control<Button>(d, "btnCancel").PerformClick();
-					});
-					Ui.Menu(f, 0, 1).PerformClick();	// ファイル → オプション
-					driver.Check();
-					Assert.Equal("右下", shownLoc);
-					Assert.Equal("", shownUser);
-					Assert.Equal(PopupLocation.RightDown, f.Settings.PopupLoc);
-					Assert.Equal(0, f.Settings.PopupHotKeyMod);
-					Assert.Equal("", f.Settings.UserID);
-					Assert.Equal(boxColor, f.Settings.Colors.GraphBoxColor.Value);
+					shownLoc = Control<ComboBox>(d, "PopupLoc").Text;
+					shownUser = Control<TextBox>(d, "userID").Text;
+					ChangeOptions(d, f);
+					Control<Button>(d, "btnCancel").PerformClick();
+				});
+				Ui.Menu(f, 0, 1).PerformClick();	// ファイル → オプション
+				driver.Check();
+				Assert.Equal("右下", shownLoc);
+				Assert.Equal("", shownUser);
+				Assert.Equal(PopupLocation.RightDown, f.Settings.PopupLoc);
+				Assert.Equal(0, f.Settings.PopupHotKeyMod);
+				Assert.Equal("", f.Settings.UserID);
+				Assert.Equal(boxColor, f.Settings.Colors.GraphBoxColor.Value);
 
-					driver = Ui.OnDialog<ConfigForm>(delegate(ConfigForm d)
-					{
-						ChangeOptions(d, f);
-						Control<Button>(d, "btnOK").PerformClick();
-					});
-					Ui.Menu(f, 0, 1).PerformClick();
-					driver.Check();
-					Assert.Equal(PopupLocation.LeftUp, f.Settings.PopupLoc);
-					Assert.Equal(6, f.Settings.PopupHotKeyMod);
-					Assert.Equal('B', f.Settings.PopupHotKey);
-					Assert.Equal("user1", f.Settings.UserID);
-					Assert.Equal(Color.FromArgb(255, 0, 128, 255), f.Settings.Colors.GraphBoxColor.Value);
-					Assert.Contains("<UserID>user1</UserID>", File.ReadAllText(Ui.DataFile));
-				}
-				finally
+				driver = Ui.OnDialog<ConfigForm>(delegate(ConfigForm d)
 				{
-					f.Close();
-				}
+					ChangeOptions(d, f);
+					Control<Button>(d, "btnOK").PerformClick();
+				});
+				Ui.Menu(f, 0, 1).PerformClick();
+				driver.Check();
+				Assert.Equal(PopupLocation.LeftUp, f.Settings.PopupLoc);
+				Assert.Equal(6, f.Settings.PopupHotKeyMod);
+				Assert.Equal('B', f.Settings.PopupHotKey);
+				Assert.Equal("user1", f.Settings.UserID);
+				Assert.Equal(Color.FromArgb(255, 0, 128, 255), f.Settings.Colors.GraphBoxColor.Value);
+				Assert.Contains("<UserID>user1</UserID>", File.ReadAllText(Ui.DataFile));
 			});
 		}
 
@@ -119,29 +110,20 @@ namespace AlsaLor.Tests
 		[Fact]
 		public void AboutShowsProductNameAndVersion()
 		{
-			Ui.Run(delegate
+			Ui.WithMainForm(delegate(MainForm f)
 			{
-				MainForm f = Ui.NewMainForm();
-				f.Show();
-				try
+				string product = null, version = null;
+				Ui.DialogDriver driver = Ui.OnDialog<AboutForm>(delegate(AboutForm d)
 				{
-					string product = null, version = null;
-					Ui.DialogDriver driver = Ui.OnDialog<AboutForm>(delegate(AboutForm d)
-					{
-						product = Control<Label>(d, "productLabel").Text;
-						version = Control<Label>(d, "versionLabel").Text;
-						Control<Button>(d, "button1").PerformClick();
-					});
-					Ui.Menu(f, 2, 2).PerformClick();	// ヘルプ → バージョン情報
-					driver.Check();
-					Assembly program = typeof(MainForm).Assembly;
-					Assert.Equal(program.GetCustomAttribute<AssemblyProductAttribute>().Product, product);
-					Assert.Equal(program.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion, version);
-				}
-				finally
-				{
-					f.Close();
-				}
+					product = Control<Label>(d, "productLabel").Text;
+					version = Control<Label>(d, "versionLabel").Text;
+					Control<Button>(d, "button1").PerformClick();
+				});
+				Ui.Menu(f, 2, 2).PerformClick();	// ヘルプ → バージョン情報
+				driver.Check();
+				Assembly program = typeof(MainForm).Assembly;
+				Assert.Equal(program.GetCustomAttribute<AssemblyProductAttribute>().Product, product);
+				Assert.Equal(program.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion, version);
 			});
 		}
 
@@ -204,33 +186,24 @@ namespace AlsaLor.Tests
 		[Fact]
 		public void BrowserMenuAndDoubleClickOpenTheServerPages()
 		{
-			Ui.Run(delegate
+			Ui.WithMainForm(delegate(MainForm f)
 			{
-				MainForm f = Ui.NewMainForm();
-				f.Show();
-				try
-				{
-					ServerInfo si = (ServerInfo)f.Settings.Servers[0];
-					si.Title = "しょぼいカレンダー";
-					si.HomePage = "http://cal.syoboi.jp/";
-					Ui.Call(f, "UpdateSettings");
-					BrowserMenuItem item = (BrowserMenuItem)Assert.Single(f.Menu.MenuItems[1].MenuItems.Cast<MenuItem>());
-					Assert.Equal("しょぼいカレンダー", item.Text);
-					Assert.Equal("http://cal.syoboi.jp/", item.Url);
-					// Mono はURLを開けないので、Process.Start に届いたことが Win32Exception でわかる
-					Assert.Throws<Win32Exception>(() => item.PerformClick());
+				ServerInfo si = (ServerInfo)f.Settings.Servers[0];
+				si.Title = "しょぼいカレンダー";
+				si.HomePage = "http://cal.syoboi.jp/";
+				Ui.Call(f, "UpdateSettings");
+				BrowserMenuItem item = (BrowserMenuItem)Assert.Single(f.Menu.MenuItems[1].MenuItems.Cast<MenuItem>());
+				Assert.Equal("しょぼいカレンダー", item.Text);
+				Assert.Equal("http://cal.syoboi.jp/", item.Url);
+				// Mono はURLを開けないので、Process.Start に届いたことが Win32Exception でわかる
+				Assert.Throws<Win32Exception>(() => item.PerformClick());
 
-					ProgView pv = (ProgView)Ui.Get(f, "progView");
-					pv.SelectedItem = null;
-					Ui.Call(f, "progView_DoubleClick", pv, EventArgs.Empty);
-					pv.SelectedItem = new ProgViewItem(0, 0, 0, 30, "", Color.Empty, Ui.Prog(DateTime.Now, DateTime.Now.AddMinutes(30)));
-					TargetInvocationException e = Assert.Throws<TargetInvocationException>(() => Ui.Call(f, "progView_DoubleClick", pv, EventArgs.Empty));
-					Assert.IsType<Win32Exception>(e.InnerException);
-				}
-				finally
-				{
-					f.Close();
-				}
+				ProgView pv = (ProgView)Ui.Get(f, "progView");
+				pv.SelectedItem = null;
+				Ui.Call(f, "progView_DoubleClick", pv, EventArgs.Empty);
+				pv.SelectedItem = new ProgViewItem(0, 0, 0, 30, "", Color.Empty, Ui.Prog(DateTime.Now, DateTime.Now.AddMinutes(30)));
+				TargetInvocationException e = Assert.Throws<TargetInvocationException>(() => Ui.Call(f, "progView_DoubleClick", pv, EventArgs.Empty));
+				Assert.IsType<Win32Exception>(e.InnerException);
 			});
 		}
 	}

@@ -25,33 +25,24 @@ namespace AlsaLor.Tests
 		[Fact]
 		public void ProgrammePopupShowsProgrammesNotEndedWithinADayAtChosenCorner()
 		{
-			Ui.Run(delegate
+			Ui.WithMainForm(delegate(MainForm f)
 			{
-				MainForm f = Ui.NewMainForm();
-				f.Show();
-				try
-				{
-					Ui.Menu(f, 2, 0).PerformClick();	// ヘルプ → ポップアップのテスト
-					Assert.False(f.popupWindow.Visible);
+				Ui.Menu(f, 2, 0).PerformClick();	// ヘルプ → ポップアップのテスト
+				Assert.False(f.popupWindow.Visible);
 
-					DateTime now = DateTime.Now;
-					ProgItem onAir = Ui.Prog(now.AddMinutes(-10), now.AddMinutes(20));
-					ProgItem soon = Ui.Prog(now.AddMinutes(10), now.AddMinutes(40));
-					Progs(f).AddRange(new ProgItem[] {
-						Ui.Prog(now.AddMinutes(-60), now.AddMinutes(-10)), onAir, soon,
-						Ui.Prog(now.AddMinutes(15), now.AddMinutes(15)), Ui.Prog(now.AddHours(25), now.AddHours(26)) });
-					Assert.Equal(soon.StTime.AddMinutes(-f.Settings.PreNotifyMinutes), f.GetNextCheckTime());
+				DateTime now = DateTime.Now;
+				ProgItem onAir = Ui.Prog(now.AddMinutes(-10), now.AddMinutes(20));
+				ProgItem soon = Ui.Prog(now.AddMinutes(10), now.AddMinutes(40));
+				Progs(f).AddRange(new ProgItem[] {
+					Ui.Prog(now.AddMinutes(-60), now.AddMinutes(-10)), onAir, soon,
+					Ui.Prog(now.AddMinutes(15), now.AddMinutes(15)), Ui.Prog(now.AddHours(25), now.AddHours(26)) });
+				Assert.Equal(soon.StTime.AddMinutes(-f.Settings.PreNotifyMinutes), f.GetNextCheckTime());
 
-					f.Settings.PopupLoc = PopupLocation.LeftUp;
-					Ui.Menu(f, 2, 0).PerformClick();
-					Assert.True(f.popupWindow.Visible);
-					Assert.Equal(new object[] { onAir, soon }, f.popupWindow.ProgItems.ToArray());
-					Assert.Equal(new Point(4, 4), f.popupWindow.Location);
-				}
-				finally
-				{
-					f.Close();
-				}
+				f.Settings.PopupLoc = PopupLocation.LeftUp;
+				Ui.Menu(f, 2, 0).PerformClick();
+				Assert.True(f.popupWindow.Visible);
+				Assert.Equal(new object[] { onAir, soon }, f.popupWindow.ProgItems.ToArray());
+				Assert.Equal(new Point(4, 4), f.popupWindow.Location);
 			});
 		}
 
@@ -63,74 +54,56 @@ namespace AlsaLor.Tests
 		[Fact]
 		public void AlertsMergeAfterDelayKeepNewestSysmsgAtOnceUpdateRestartsCheck()
 		{
-			Ui.Run(delegate
+			Ui.WithMainForm(delegate(MainForm f)
 			{
-				MainForm f = Ui.NewMainForm();
-				f.Show();
-				try
+				f.Settings.PopupLineMax = 2;
+				string log = Ui.CaptureStderr(delegate
 				{
-					f.Settings.PopupLineMax = 2;
-					string log = Ui.CaptureStderr(delegate
-					{
-						for (int i = 1; i <= 3; i++)
-							Ui.Call(f, "AddAlertMessage", Ui.Alert("msg", "m" + i));
-					});
-					Assert.DoesNotContain("SetWindowPos", log);
-					Assert.Null(f.alertWindow);
-					Assert.True(Ui.Pump(() => f.alertWindow != null && f.alertWindow.Visible, 3000));
-					Assert.Equal(new string[] { "m2", "m3" }, Messages(f));
+					for (int i = 1; i <= 3; i++)
+						Ui.Call(f, "AddAlertMessage", Ui.Alert("msg", "m" + i));
+				});
+				Assert.DoesNotContain("SetWindowPos", log);
+				Assert.Null(f.alertWindow);
+				Assert.True(Ui.Pump(() => f.alertWindow != null && f.alertWindow.Visible, 3000));
+				Assert.Equal(new string[] { "m2", "m3" }, Messages(f));
 
-					log = Ui.CaptureStderr(delegate { Ui.Call(f, "AddAlertMessage", Ui.Alert("sysmsg", "接続")); });
-					Assert.Contains("user32 SetWindowPos", log);
-					Assert.Equal(new string[] { "m3", "接続" }, Messages(f));
+				log = Ui.CaptureStderr(delegate { Ui.Call(f, "AddAlertMessage", Ui.Alert("sysmsg", "接続")); });
+				Assert.Contains("user32 SetWindowPos", log);
+				Assert.Equal(new string[] { "m3", "接続" }, Messages(f));
 
-					Timer check = (Timer)Ui.Get(f, "autoCheckTimer");
-					log = Ui.CaptureStderr(delegate { Ui.Call(f, "AddAlertMessage", Ui.Alert("update", "更新")); });
-					Assert.DoesNotContain("SetWindowPos", log);
-					Assert.Equal(30000, check.Interval);
-					Assert.True(check.Enabled);
-					Assert.Equal(new string[] { "m3", "接続" }, Messages(f));
-				}
-				finally
-				{
-					f.Close();
-				}
+				Timer check = (Timer)Ui.Get(f, "autoCheckTimer");
+				log = Ui.CaptureStderr(delegate { Ui.Call(f, "AddAlertMessage", Ui.Alert("update", "更新")); });
+				Assert.DoesNotContain("SetWindowPos", log);
+				Assert.Equal(30000, check.Interval);
+				Assert.True(check.Enabled);
+				Assert.Equal(new string[] { "m3", "接続" }, Messages(f));
 			});
 		}
 
 		[Fact]
 		public void SoundsPlayOnlyWhenPlaySoundIsOn()
 		{
-			Ui.Run(delegate
+			Ui.WithMainForm(delegate(MainForm f)
 			{
-				MainForm f = Ui.NewMainForm();
-				f.Show();
-				try
+				DateTime now = DateTime.Now;
+				Progs(f).Add(Ui.Prog(now.AddMinutes(-1), now.AddMinutes(30)));
+				f.Settings.SoundNotify = Path.GetTempFileName();
+				f.Settings.SoundAlert = Path.GetTempFileName();
+				string log = Ui.CaptureStderr(delegate
 				{
-					DateTime now = DateTime.Now;
-					Progs(f).Add(Ui.Prog(now.AddMinutes(-1), now.AddMinutes(30)));
-					f.Settings.SoundNotify = Path.GetTempFileName();
-					f.Settings.SoundAlert = Path.GetTempFileName();
-					string log = Ui.CaptureStderr(delegate
-					{
-						f.Settings.PlaySound = false;
-						ReachStartTime(f);
-						Ui.Call(f, "AddAlertMessage", Ui.Alert("sysmsg", "a"));
-						f.Settings.PlaySound = true;
-						Ui.Menu(f, 2, 0).PerformClick();	// ポップアップのテストは音を出さない
-						ReachStartTime(f);
-						Ui.Call(f, "AddAlertMessage", Ui.Alert("sysmsg", "b"));
-					});
-					Assert.True(f.popupWindow.Visible);
-					string[] sounds = log.Split('\n').Where(l => l.StartsWith("winmm sndPlaySoundA")).ToArray();
-					Assert.Equal(2, sounds.Length);
-					Assert.StartsWith("winmm sndPlaySoundA file=" + f.Settings.SoundNotify + " exists=yes", sounds[0]);
-					Assert.StartsWith("winmm sndPlaySoundA file=" + f.Settings.SoundAlert + " exists=yes", sounds[1]);
-				}
-				finally
-				{
-					f.Close();
-				}
+					f.Settings.PlaySound = false;
+					ReachStartTime(f);
+					Ui.Call(f, "AddAlertMessage", Ui.Alert("sysmsg", "a"));
+					f.Settings.PlaySound = true;
+					Ui.Menu(f, 2, 0).PerformClick();	// ポップアップのテストは音を出さない
+					ReachStartTime(f);
+					Ui.Call(f, "AddAlertMessage", Ui.Alert("sysmsg", "b"));
+				});
+				Assert.True(f.popupWindow.Visible);
+				string[] sounds = log.Split('\n').Where(l => l.StartsWith("winmm sndPlaySoundA")).ToArray();
+				Assert.Equal(2, sounds.Length);
+				Assert.StartsWith("winmm sndPlaySoundA file=" + f.Settings.SoundNotify + " exists=yes", sounds[0]);
+				Assert.StartsWith("winmm sndPlaySoundA file=" + f.Settings.SoundAlert + " exists=yes", sounds[1]);
 			});
 		}
 

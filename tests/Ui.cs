@@ -70,6 +70,24 @@ namespace AlsaLor.Tests
 				error.Throw();
 		}
 
+		/// <summary>設定ファイルのない状態で MainForm を作って表示し、body の後で閉じる</summary>
+		public static void WithMainForm(Action<MainForm> body)
+		{
+			Run(delegate
+			{
+				MainForm f = NewMainForm();
+				f.Show();
+				try
+				{
+					body(f);
+				}
+				finally
+				{
+					f.Close();
+				}
+			});
+		}
+
 		/// <summary>設定ファイルのない状態で MainForm を作る</summary>
 		public static MainForm NewMainForm()
 		{
