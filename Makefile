@@ -6,7 +6,7 @@ STUBENV = MONO_IOMAP=all LD_LIBRARY_PATH=$(CURDIR)/stubs/lib WINDIR=$(CURDIR)/st
 
 test: stubs
 	dotnet build tests/AlsaLor.Tests.csproj
-	env $(STUBENV) xvfb-run -a sh -c "openbox >/dev/null 2>&1 & exec mono $(OUT)/xunit.console.exe $(OUT)/AlsaLor.Tests.dll -parallel none"
+	env $(STUBENV) xvfb-run -a sh -c "openbox >/dev/null 2>&1 & sleep 1; exec mono $(OUT)/xunit.console.exe $(OUT)/AlsaLor.Tests.dll -parallel none"
 
 run: stubs
 	dotnet build src/AlsaLor.csproj
