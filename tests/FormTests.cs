@@ -36,15 +36,26 @@ namespace AlsaLor.Tests
 			Ui.WithMainForm(delegate(MainForm f)
 			{
 				Color boxColor = f.Settings.Colors.GraphBoxColor.Value;
-				string shownLoc = null, shownUser = null;
+				string shownLoc = null, shownUser = null, shownKey = null;
+				// 何も変えずに OK: 「(なし)」のキーは 0 のまま
 				Ui.DialogDriver driver = Ui.OnDialog<ConfigForm>(delegate(ConfigForm d)
+				{
+					shownKey = Control<ComboBox>(d, "hotKeyKey").Text;
+					Control<Button>(d, "btnOK").PerformClick();
+				});
+				Ui.Menu(f, 0, 1).PerformClick();	// ファイル → オプション
+				driver.Check();
+				Assert.Equal("(なし)", shownKey);
+				Assert.Equal(0, f.Settings.PopupHotKey);
+
+				driver = Ui.OnDialog<ConfigForm>(delegate(ConfigForm d)
 				{
 					shownLoc = Control<ComboBox>(d, "PopupLoc").Text;
 					shownUser = Control<TextBox>(d, "userID").Text;
 					ChangeOptions(d, f);
 					Control<Button>(d, "btnCancel").PerformClick();
 				});
-				Ui.Menu(f, 0, 1).PerformClick();	// ファイル → オプション
+				Ui.Menu(f, 0, 1).PerformClick();
 				driver.Check();
 				Assert.Equal("右下", shownLoc);
 				Assert.Equal("", shownUser);

@@ -1015,9 +1015,9 @@ namespace AlsaLor
 					(hotKeyWin.Checked ? 8 : 0);
 				try
 				{
-					// Stores the code of the first character of the selected text. If there is no
-					// character to read, the catch stores 0.
-					owner.Settings.PopupHotKey = Convert.ToInt32(hotKeyKey.Text[0]);
+					// Stores the code of the first character of the selected text, and 0 for the
+					// first entry "(なし)". If there is no character to read, the catch stores 0.
+					owner.Settings.PopupHotKey = hotKeyKey.SelectedIndex == 0 ? 0 : Convert.ToInt32(hotKeyKey.Text[0]);
 				}
 				catch
 				{
