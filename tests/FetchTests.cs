@@ -10,19 +10,20 @@ namespace AlsaLor.Tests
 	{
 		const string Url = "http://cal.syoboi.jp/cal_chk.php";
 		const string Good = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<syobocal SPNAME=\"しょぼいカレンダー\" url=\"http://cal.syoboi.jp/\">"
-			+ "<ProgItem PID=\"1\" TID=\"10\" StTime=\"20261214090000\" EdTime=\"20261214093000\" ChName=\"TBS\" Count=\"2\" StOffset=\"600\" SubTitle=\"嵐\" Title=\"探偵\" ProgComment=\"\"/></syobocal>";
+			+ "<ProgItem PID=\"{0}\" TID=\"10\" StTime=\"20261214090000\" EdTime=\"20261214093000\" ChName=\"TBS\" Count=\"2\" StOffset=\"600\" SubTitle=\"嵐\" Title=\"探偵\" ProgComment=\"\"/></syobocal>";
 		const string Unreadable = "<syobocal><ProgItem PID=\"2\"/></syobocal>";
 
 		static void Check(AlsazaCalAg cal)
 		{
 			cal.CheckStart("abc");
-			((Thread)Ui.Get(cal, "checkThread")).Join();
+			Assert.True(((Thread)Ui.Get(cal, "checkThread")).Join(10000), "チェックが終わらない");
 		}
 
 		[Fact]
-		public void CheckReadsPageThenNotModifiedAndKeepsOldItemsOnUnreadablePage()
+		public void CheckReadsChangedPagesThenNotModifiedAndKeepsOldItemsOnUnreadablePage()
 		{
-			using (TestHttpServer server = new TestHttpServer(TestHttpServer.Ok(Unreadable), TestHttpServer.Ok(Good), TestHttpServer.NotModified, TestHttpServer.Ok(Unreadable)))
+			using (TestHttpServer server = new TestHttpServer(TestHttpServer.Ok(Unreadable), TestHttpServer.Ok(string.Format(Good, 1)),
+				TestHttpServer.Ok(string.Format(Good, 3)), TestHttpServer.Ok(string.Format(Good, 4)), TestHttpServer.NotModified, TestHttpServer.Ok(Unreadable)))
 			{
 				AlsazaCalAg cal = new AlsazaCalAg();
 				ServerInfo si = new ServerInfo();
@@ -49,13 +50,20 @@ namespace AlsaLor.Tests
 				Assert.Equal("嵐", p.SubTitle);
 				Assert.Equal("http://cal.syoboi.jp/", si.HomePage);
 
+				// 変わったページが続けて届く
+				foreach (string pid in new string[] { "3", "4" })
+				{
+					Check(cal);
+					Assert.Equal(pid, ((ProgItem)Assert.Single(cal.Progs)).PID);
+				}
+
 				messages.Clear();
 				Check(cal);
-				Assert.Contains("If-Modified-Since: Mon, 14 Dec 2026 08:00:00 GMT", server.Requests[2]);
+				Assert.Contains("If-Modified-Since: Mon, 14 Dec 2026 08:00:00 GMT", server.Requests[4]);
 				Assert.Equal("更新なし: " + Url + "?usr=abc", messages[1]);
 
 				Check(cal);
-				Assert.Equal("1", ((ProgItem)Assert.Single(cal.Progs)).PID);
+				Assert.Equal("4", ((ProgItem)Assert.Single(cal.Progs)).PID);
 			}
 		}
 	}

@@ -21,7 +21,8 @@ namespace AlsaLor.Tests
 
 		public static string Ok(string page)
 		{
-			return "HTTP/1.0 200 OK\r\nContent-Type: text/xml\r\nLast-Modified: Mon, 14 Dec 2026 08:00:00 GMT\r\n\r\n" + page;
+			return "HTTP/1.0 200 OK\r\nContent-Type: text/xml\r\nContent-Length: " + Encoding.UTF8.GetByteCount(page)
+				+ "\r\nLast-Modified: Mon, 14 Dec 2026 08:00:00 GMT\r\n\r\n" + page;
 		}
 
 		public TestHttpServer(params string[] responses)

@@ -424,6 +424,8 @@ namespace PeldeNo
 				// HTML テキストを読み込む
 				TextReader tr = new System.IO.StreamReader( st, System.Text.Encoding.GetEncoding( "utf-8" ) );
 				page = tr.ReadToEnd();
+				// 読み終えた応答ストリームを閉じて接続を返す
+				tr.Close();
 			}				
 			catch( System.Net.WebException ex )
 			{
