@@ -53,6 +53,15 @@ namespace AlsaLor.Tests
 					Ui.Call(pv, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 0, 0, 0));
 					string tip = ((ToolTip)Ui.Get(pv, "tip")).GetToolTip(pv);
 					Assert.Contains("\r\n劇場版 特別編", tip);
+
+					// 内容より高い表示では、キーでもホイールでもスクロールしない
+					pv.Dock = DockStyle.None;
+					pv.Size = new Size(600, 3000);
+					pv.ResetLayout();
+					Ui.Call(pv, "OnKeyDown", new KeyEventArgs(Keys.Down));
+					Ui.Call(pv, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 0, 0, -120));
+					pv.AutoScroll();
+					Assert.Equal(0, ((ScrollBar)Ui.Get(pv, "vscrollbar")).Value);
 				}
 				finally
 				{

@@ -352,8 +352,11 @@ namespace AlsaLor
 
             progTextBrush.Dispose();
             progBackBrush.Dispose();
+            advTextBrush.Dispose();
+            advBackBrush.Dispose();
             prgFramePen.Dispose();
             nowPen.Dispose();
+            advPen.Dispose();
             drawFormat2.Dispose();
         }
 
@@ -468,6 +471,7 @@ namespace AlsaLor
             // padding.
             hourHeight = g.MeasureString("0", ListFont).Height * hourHeightLines + 4;
             hourNullHeight = g.MeasureString("0", DateFont).Height + 1;
+            g.Dispose();
 
             int row;
             DateTime now = DateTime.Now;
@@ -519,11 +523,12 @@ namespace AlsaLor
                 row = -1;
 
                 // カラム割り当て
+                DateTime itemStart = p.StTime;
                 if (p.StTime < startTime)
                 {
-                    // This writes into the shared ProgItem, so a programme that began before the
-                    // window keeps the clipped start time afterwards.
-                    p.StTime = startTime;
+                    // A programme that began before the window is placed from the window start;
+                    // the shared ProgItem keeps its own start time.
+                    itemStart = startTime;
                 }
 
                 dt = p.StTime;
@@ -595,7 +600,7 @@ namespace AlsaLor
 	                {
 	                	// Placement uses the actual start, while the column search above uses the
 	                	// possibly earlier planned start.
-	                	hourColumn = (int)((p.StTime - this.startTime).TotalHours);
+	                	hourColumn = (int)((itemStart - this.startTime).TotalHours);
 	                    string s = p.Title;
                         if (p.SubTitle != "")
                         {
@@ -633,8 +638,8 @@ namespace AlsaLor
                                 s = s + " " + p.ProgComment;
                             }
                         }
-                        TimeSpan dlen = p.EdTime - p.StTime;
-	                    ProgViewItem pvi = new ProgViewItem(row, hourColumn, p.StTime.Minute, Convert.ToInt32(dlen.TotalMinutes), s, Color.Empty,p);
+                        TimeSpan dlen = p.EdTime - itemStart;
+	                    ProgViewItem pvi = new ProgViewItem(row, hourColumn, itemStart.Minute, Convert.ToInt32(dlen.TotalMinutes), s, Color.Empty,p);
 	                    if (p.EdTime > maxEntTime)
 	                        maxEntTime = p.EdTime;
 	                    List.Add(pvi);
@@ -767,10 +772,11 @@ namespace AlsaLor
                 newPos = vscrollbar.Minimum;
             }
             // The upper clamp keeps the last page full; a scroll bar cannot reach Maximum -
-            // LargeChange + 1 from user input anyway.
+            // LargeChange + 1 from user input anyway. Content shorter than the view stays at
+            // Minimum.
             if (newPos > vscrollbar.Maximum - vscrollbar.LargeChange)
             {
-                newPos = vscrollbar.Maximum - vscrollbar.LargeChange;
+                newPos = Math.Max(vscrollbar.Minimum, vscrollbar.Maximum - vscrollbar.LargeChange);
             }
             if (newPos != vscrollbar.Value)
                 vscrollbar.Value = newPos;
@@ -790,7 +796,10 @@ namespace AlsaLor
                 {
                     try
                     {
+                    Image oldImage = this.BackgroundImage;
                     this.BackgroundImage = new Bitmap(filename);
+                    if (oldImage != null)
+                        oldImage.Dispose();
                 
                     }
                     catch
