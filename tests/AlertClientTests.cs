@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -37,7 +38,8 @@ namespace AlsaLor.Tests
 				// 受信タイムアウト(6秒)を越えて黙っていても接続したまま
 				Thread.Sleep(7500);
 				Assert.Equal(8, client.AlertSerial);
-				AlertServer.Send(conn, "9,20261214093200,type=msg&message=abc&link=\r\n");
+				// カンマのない行は読み捨てて、接続したまま次の行を読む
+				AlertServer.Send(conn, "ping\r\n9,20261214093200,type=msg&message=abc&link=\r\n");
 				Assert.True(got.TryTake(out msg, 5000));
 				Assert.Equal("abc", msg.Message);
 				lock (states)
@@ -52,6 +54,12 @@ namespace AlsaLor.Tests
 				client.Stop();
 				listener.Stop();
 			}
+		}
+
+		[Fact]
+		public void PostParamIsFoundByItsWholeName()
+		{
+			Assert.Equal("3", PeldeNo.SyoboiNet.GetPostParam("TID=5&ID=3", "ID", Encoding.UTF8));
 		}
 	}
 }

@@ -55,17 +55,16 @@ namespace AlsaLor
 
             try
             {
-                // With no comma, Substring throws an ArgumentOutOfRangeException, which the
-                // FormatException handler does not catch.
+                // With fewer than two commas, Substring throws an ArgumentOutOfRangeException.
                 serial = Convert.ToInt32(line.Substring(0, idxComma));
 
                 string ymdhms = line.Substring(idxComma + 1, idxComma2 - (idxComma + 1));
                 dt = DateTime.ParseExact(ymdhms, datetimeformat, null);
             }
-            catch (FormatException)
+            catch (Exception e) when (e is FormatException || e is ArgumentOutOfRangeException)
             {
-                // A serial or time that will not parse falls back to 0 and DateTime.MinValue, and
-                // the line is still handled.
+                // A serial or time that will not parse or is missing falls back to 0 and
+                // DateTime.MinValue, and the line is still handled.
                 serial = 0;
                 dt = new DateTime();
             }
@@ -200,6 +199,11 @@ namespace AlsaLor
                 }
                 catch (ThreadAbortException)
                 {
+                    // Stop aborts the thread, which may still hold an open connection.
+                    if (s != null)
+                    {
+                        s.Close();
+                    }
                     break;
                 }
                 catch

@@ -26,8 +26,8 @@ namespace PeldeNo
         /// <returns>対応した値</returns>
         public static string GetPostParam( string body , string key , System.Text.Encoding enc )
         {
-            // メッセージ本文から対応する文字列を取得
-            System.Text.RegularExpressions.Match match = new System.Text.RegularExpressions.Regex( key + "=([^&]*)" ).Match( body );
+            // メッセージ本文から対応する文字列を取得 (TID= の中の ID= などは名前の一部なので除く)
+            System.Text.RegularExpressions.Match match = new System.Text.RegularExpressions.Regex( "\\b" + key + "=([^&]*)" ).Match( body );
             if ( match.Length != 0 )
             {
                 // 取得したメッセージをデコード
