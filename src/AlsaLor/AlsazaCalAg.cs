@@ -267,14 +267,15 @@ namespace AlsaLor
         }
 
         /// <summary>
-        /// Items are added to Progs as they are read, so a parse that fails partway leaves the
-        /// items read so far in the list even though false is returned.
+        /// Items are added to Progs as they are read; a parse that fails partway takes the items
+        /// read so far out again and returns false.
         /// </summary>
         private bool UpdateProgs_sub(string page, out string title, out string homePage)
         {
             title="";
             homePage="";
             if (page == null) return false;
+            int firstItem = Progs.Count;
             StringReader sr = new StringReader(page);
             XmlTextReader reader = new XmlTextReader(sr);
             // No resolver is set, so external DTDs or entities named in the page are not fetched.
@@ -316,6 +317,7 @@ namespace AlsaLor
             }
             catch
             {
+                Progs.RemoveRange(firstItem, Progs.Count - firstItem);
                 return false;
             }
         }

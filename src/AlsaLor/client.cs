@@ -436,7 +436,10 @@ namespace PeldeNo
 				if ( ex.Response is System.Net.HttpWebResponse )
 				{
 					wr = (System.Net.HttpWebResponse)ex.Response;
-					return wr.StatusCode;
+					System.Net.HttpStatusCode code = wr.StatusCode;
+					// 応答を閉じて接続を返す
+					wr.Close();
+					return code;
 				}
 				else
 				{
@@ -669,7 +672,9 @@ namespace PeldeNo
 
 				Win32.Size size = new Win32.Size( bitmap.Width, bitmap.Height );
 				Win32.Point pointSource = new Win32.Point( 0, 0 );
-				Win32.Point topPos = new Win32.Point( bitmap.Width, bitmap.Height );
+				// The window stays where it is; only its image is replaced.
+				Control window = Control.FromHandle( Handle );
+				Win32.Point topPos = new Win32.Point( window.Left, window.Top );
 				Win32.BLENDFUNCTION blend = new Win32.BLENDFUNCTION();
 				blend.BlendOp = Win32.AC_SRC_OVER;
 				blend.BlendFlags = 0;
