@@ -1041,26 +1041,31 @@ namespace AlsaLor
 				// The new list is built before Clear, so the loop can still find each URL in the
 				// old list. Page is carried over for URLs that already existed. New URLs get a
 				// fresh ServerInfo, and duplicates are kept as they are.
-				System.Collections.ArrayList servers = new System.Collections.ArrayList();
-				foreach (System.Windows.Forms.ListViewItem ary in serverList.Items)
+				// The server list is locked as in the load step, so other threads never see it
+				// half rebuilt.
+				lock (owner.Settings.Servers)
 				{
-					ServerInfo si = new ServerInfo();
-					si.Url = ary.Text.Trim();
-					foreach (ServerInfo s in owner.Settings.Servers)
+					System.Collections.ArrayList servers = new System.Collections.ArrayList();
+					foreach (System.Windows.Forms.ListViewItem ary in serverList.Items)
 					{
-						if (si.Url == s.Url)
+						ServerInfo si = new ServerInfo();
+						si.Url = ary.Text.Trim();
+						foreach (ServerInfo s in owner.Settings.Servers)
 						{
-							//既存のアドレスはそのまま
-							si.Page = s.Page;
-							break;
+							if (si.Url == s.Url)
+							{
+								//既存のアドレスはそのまま
+								si.Page = s.Page;
+								break;
+							}
 						}
+						servers.Add(si);
 					}
-					servers.Add(si);
-				}
-				owner.Settings.Servers.Clear();
-				foreach (ServerInfo si in servers)
-				{
-					owner.Settings.Servers.Add(si);
+					owner.Settings.Servers.Clear();
+					foreach (ServerInfo si in servers)
+					{
+						owner.Settings.Servers.Add(si);
+					}
 				}
 
 				owner.Settings.UserID = userID.Text;
@@ -1151,6 +1156,7 @@ namespace AlsaLor
 			{
 				serverList.Items.Add(dlg.txtUrl.Text);
 			}
+			dlg.Dispose();
 		}
 
 		private void btnEdit_Click(object sender, System.EventArgs e)
@@ -1166,6 +1172,7 @@ namespace AlsaLor
 			{
 				serverList.FocusedItem.Text = dlg.txtUrl.Text;
 			}
+			dlg.Dispose();
 		}
 
 		private void btnDel_Click(object sender, System.EventArgs e)
@@ -1195,11 +1202,15 @@ namespace AlsaLor
 			if (item is string)
 			{
 				e.Graphics.DrawString(item as string, e.Font, tb, rc);
+				tb.Dispose();
 				return;
 			}
 			ColorSetting cs = (ColorSetting)colorList.Items[e.Index];
 			e.Graphics.DrawString(cs.Caption, e.Font, tb, rc);
-			e.Graphics.FillRectangle(new System.Drawing.SolidBrush(cs.Value), new RectangleF(e.Bounds.Right - 48 + 1, e.Bounds.Top + 1, 48 - 2, e.Bounds.Height - 2));
+			tb.Dispose();
+			System.Drawing.Brush swatch = new System.Drawing.SolidBrush(cs.Value);
+			e.Graphics.FillRectangle(swatch, new RectangleF(e.Bounds.Right - 48 + 1, e.Bounds.Top + 1, 48 - 2, e.Bounds.Height - 2));
+			swatch.Dispose();
 		}
 
 		/// <summary>

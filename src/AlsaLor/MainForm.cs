@@ -951,6 +951,7 @@ namespace AlsaLor
 				SaveData(false);
 				cal.CheckStart(Settings.UserID);
 			}
+			cd.Dispose();
 		}
 
 		private void menuExit_Click(object sender, EventArgs e)
