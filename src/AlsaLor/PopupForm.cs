@@ -359,7 +359,9 @@ namespace AlsaLor
             DateTime dtTomorrow5time = AlsazaCalAg.TimeToStartTime(DateTime.Now).AddDays(1);
             sfRightAns.Alignment = StringAlignment.Far;
 
-            g.FillRectangle(new SolidBrush(Color.FromArgb((int)(255 * this.BackOpacity), this.BackColor.R, this.BackColor.G, this.BackColor.B)), new Rectangle(0, 0, this.Width, this.Height));
+            Brush bsFill = new SolidBrush(Color.FromArgb((int)(255 * this.BackOpacity), this.BackColor.R, this.BackColor.G, this.BackColor.B));
+            g.FillRectangle(bsFill, new Rectangle(0, 0, this.Width, this.Height));
+            bsFill.Dispose();
 
             g.DrawRectangle(Pens.Black, 0, 0, this.Width - 1, this.Height - 1);	// 枠
 
@@ -446,6 +448,12 @@ namespace AlsaLor
                 Y += sz.Height + 4f;
             }
             Y -= 4;
+
+            bsBack.Dispose();
+            bsNow.Dispose();
+            bsNear.Dispose();
+            penLine.Dispose();
+            sfRightAns.Dispose();
 
             return new Size((int)(Margin + this.leftStrMaxWidth + 4f + this.dateStrMaxWidth + 4f + this.titleStrMaxWidth + Margin), (int)Y + this.Margin);
         }
