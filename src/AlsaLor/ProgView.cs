@@ -126,7 +126,7 @@ namespace AlsaLor
                     title = p.Title;
                     if (p.Count != "")
                     {
-                        title += " #" + p.Count.ToString();
+                        title += " #" + p.Count;
                     }
                     if (p.SubTitle != "")
                     {
@@ -220,25 +220,25 @@ namespace AlsaLor
             // times
             Pen timeFramePen = new Pen(this.Colors.GraphTimeFrameColor.Value);
             RectangleF timeRect;
-            StringFormat drawFormat1 = new StringFormat();
+            StringFormat timeFormat = new StringFormat();
 
-            drawFormat1.Alignment = StringAlignment.Center;
-            drawFormat1.LineAlignment = StringAlignment.Center;
+            timeFormat.Alignment = StringAlignment.Center;
+            timeFormat.LineAlignment = StringAlignment.Center;
             for (i = 0; i < hourPos.Length - 1; i++)
             {
                 timeRect = new RectangleF(top, top0 + hourPos[i], timeColumnWidth, hourPos[i + 1] - hourPos[i]);
                 g.DrawRectangle(timeFramePen, timeRect.Left, timeRect.Top, timeRect.Width, timeRect.Height);
                 // Row 0 is 05:00. Labels run past midnight up to 27, then wrap, so row 23 shows 28
                 // % 24 = 4.
-                int h = i + 5;
+                int h = i + StartHour;
                 if (h >= 28)
                     h = h % 24;
-                g.DrawString(string.Format("{0}", h), DateFont, timeBrush, timeRect, drawFormat1);
+                g.DrawString(string.Format("{0}", h), DateFont, timeBrush, timeRect, timeFormat);
             }
             timeBrush.Dispose();
             timeFrameBrush.Dispose();
             timeFramePen.Dispose();
-            drawFormat1.Dispose();
+            timeFormat.Dispose();
 
             // items
             DrawBox(g, top0);
@@ -261,15 +261,15 @@ namespace AlsaLor
             string text;
             ProgItem p;
             float _width, _height, _hourHeight;
-            RectangleF rect2;
+            RectangleF plannedRect;
 
             _width = this.ClientSize.Width - timeColumnWidth - vscrollbar.Width - 1;
 
-            StringFormat drawFormat2 = new StringFormat();
-            drawFormat2.Alignment = StringAlignment.Near;
-            drawFormat2.FormatFlags = StringFormatFlags.FitBlackBox;
-            drawFormat2.Trimming = StringTrimming.EllipsisCharacter;
-            drawFormat2.LineAlignment = StringAlignment.Near;
+            StringFormat boxFormat = new StringFormat();
+            boxFormat.Alignment = StringAlignment.Near;
+            boxFormat.FormatFlags = StringFormatFlags.FitBlackBox;
+            boxFormat.Trimming = StringTrimming.EllipsisCharacter;
+            boxFormat.LineAlignment = StringAlignment.Near;
             foreach (ProgViewItem pvi in List)
             {
                 p = pvi.Item;
@@ -302,20 +302,20 @@ namespace AlsaLor
                     // range ResetLayout uses when reserving column space.
                     if ((p.StOffset <= 4 * 3600) && (p.StOffset >= -4 * 3600))
                     {
-                        rect2 = rect;
+                        plannedRect = rect;
                         // StOffset is in seconds. Dividing by 60 gives minutes, then minutes times
                         // _hourHeight / 60 gives pixels. The box moves up by that amount to show
                         // the planned slot.
-                        rect2.Offset(0, -p.StOffset / 60 * _hourHeight / 60);
+                        plannedRect.Offset(0, -p.StOffset / 60 * _hourHeight / 60);
 
-                    g.FillRectangle(advBackBrush, rect2);
-                    g.DrawRectangle(advPen, rect2.Left, rect2.Top, rect2.Width, rect2.Height);
+                    g.FillRectangle(advBackBrush, plannedRect);
+                    g.DrawRectangle(advPen, plannedRect.Left, plannedRect.Top, plannedRect.Width, plannedRect.Height);
 
-                    rect2.Inflate(-1, -1);
+                    plannedRect.Inflate(-1, -1);
                     // Subtracting the offset from the actual start recovers the planned start
                     // time.
                     g.DrawString(p.StTime.AddSeconds(-p.StOffset).ToString("HH:mm ") + pvi.Text, this.ListFont, advTextBrush,
-                        rect2, drawFormat2);
+                        plannedRect, boxFormat);
                    }
                }
                g.FillRectangle(progBackBrush, rect);
@@ -347,7 +347,7 @@ namespace AlsaLor
                 {
                     text = p.StTime.ToString("HH:mm ") + pvi.Text;
                 }
-                g.DrawString(text, this.ListFont, progTextBrush, rect, drawFormat2);
+                g.DrawString(text, this.ListFont, progTextBrush, rect, boxFormat);
             }
 
             progTextBrush.Dispose();
@@ -357,7 +357,7 @@ namespace AlsaLor
             prgFramePen.Dispose();
             nowPen.Dispose();
             advPen.Dispose();
-            drawFormat2.Dispose();
+            boxFormat.Dispose();
         }
 
         protected ProgViewItem HitTest()
@@ -405,7 +405,7 @@ namespace AlsaLor
 
             // Maps the clock hour to a row index from 05:00, for example 02:xx gives -3 + 24 = 21.
             // This only covers the first day of the two.
-            hourScale = dt.Hour - 5;
+            hourScale = dt.Hour - StartHour;
             if (hourScale < 0)
                 hourScale += 24;
 
@@ -420,7 +420,7 @@ namespace AlsaLor
         private void DrawCurrentTime(Graphics g)
         {
             SolidBrush stringBrush = new SolidBrush(Color.Black);
-            SolidBrush stringBrush2 = new SolidBrush(Color.White);
+            SolidBrush outlineBrush = new SolidBrush(Color.White);
             string currentTime = DateTime.Now.ToString("M/d  H:mm");
             SizeF strSize;
             int x, y;
@@ -437,13 +437,13 @@ namespace AlsaLor
                 {
                     if (posY != 0 && posX != 0)
                     {
-                        g.DrawString(currentTime, this.DateFont, stringBrush2, x + posX, y+posY);
+                        g.DrawString(currentTime, this.DateFont, outlineBrush, x + posX, y+posY);
                     }
                 }
             }
             g.DrawString(currentTime, this.DateFont, stringBrush, x, y);
             stringBrush.Dispose();
-            stringBrush2.Dispose();
+            outlineBrush.Dispose();
         }
 
         public void ResetLayout()
@@ -473,24 +473,24 @@ namespace AlsaLor
             hourNullHeight = g.MeasureString("0", DateFont).Height + 1;
             g.Dispose();
 
-            int row;
+            int column;
             DateTime now = DateTime.Now;
 
             // The timetable starts at today's 05:00, or yesterday's when it is before 05:00. The
             // end is about two days later.
-            startTime = new DateTime(now.Year, now.Month, now.Day, 5, 0, 0);
-            if (now.Hour < 5)
+            startTime = new DateTime(now.Year, now.Month, now.Day, StartHour, 0, 0);
+            if (now.Hour < StartHour)
                 startTime = startTime.AddDays(-1);
             DateTime endTime = new DateTime(now.Year, now.Month, now.Day);
-            if (now.Hour < 5)
+            if (now.Hour < StartHour)
             {
-                endTime = endTime.Add(new TimeSpan(3, 5, 0, 0));
+                endTime = endTime.Add(new TimeSpan(3, StartHour, 0, 0));
             }
             else
             {
-                endTime = endTime.Add(new TimeSpan(2, 5, 0, 0));
+                endTime = endTime.Add(new TimeSpan(2, StartHour, 0, 0));
             }
-            DateTime maxEntTime = new DateTime(0);
+            DateTime maxEndTime = new DateTime(0);
             // 99 column slots. A programme that finds no free slot is dropped from the view.
             DateTime[] columnEndTime = new DateTime[99];
             DateTime resetDateTime = new DateTime(1, 1, 1);
@@ -507,10 +507,9 @@ namespace AlsaLor
 
             int maxColumn = 0;
             
-            int
-                lastStarthour = -1;
+            int lastStarthour = -1;
                 
-            int hourColumn, hourcol;
+            int hourRow, hour;
             foreach (ProgItem p in Progs)
             {
                 if (p.EdTime < startTime)
@@ -520,7 +519,7 @@ namespace AlsaLor
                 if (p.StTime == p.EdTime)
                     continue;
 
-                row = -1;
+                column = -1;
 
                 // カラム割り当て
                 DateTime itemStart = p.StTime;
@@ -554,19 +553,19 @@ namespace AlsaLor
                     if (columnEndTime[i] <= dt)
                     {
                         columnEndTime[i] = edt;
-                        row = i;
+                        column = i;
                         break;
                     }
                 }
 
-                if (row == -1)
+                if (column == -1)
                     continue;
 
-                if (row > maxColumn)
-                	maxColumn = row;
+                if (column > maxColumn)
+                	maxColumn = column;
                 // When only column 0 is in use, the previous overlap group has ended. Every hour
                 // from its start to the last end time gets that group's column count.
-                if ( row == 0 )
+                if ( column == 0 )
                 {
                 	for (i = 1; i < columnEndTime.Length; i++)
                 	{
@@ -578,73 +577,69 @@ namespace AlsaLor
                         if (lastStarthour != -1)
                         {
                             //前か今のどちらか一方でしか番組がない時間帯
-                            hourColumn = (int)(maxEntTime.AddMilliseconds(-1) - this.startTime).TotalHours;
-                            for (hourcol = lastStarthour; hourcol <= hourColumn && hourcol < hourColumns.Length; hourcol++)
+                            hourRow = (int)(maxEndTime.AddMilliseconds(-1) - this.startTime).TotalHours;
+                            for (hour = lastStarthour; hour <= hourRow && hour < hourColumns.Length; hour++)
                             {
-                                if (hourcol >= 0 && hourColumns[hourcol] < maxColumn + 1)
+                                if (hour >= 0 && hourColumns[hour] < maxColumn + 1)
                                 {
-                                    hourColumns[hourcol] = maxColumn + 1;
+                                    hourColumns[hour] = maxColumn + 1;
                                 }
                             }
-                            maxColumn = row;
+                            maxColumn = column;
                         }
                         lastStarthour = (int)(dt - this.startTime).TotalHours;
                 	}
                 }
                 
+                hourRow = (int)(dt - this.startTime).TotalHours;
+                if (hourRow < lastStarthour)
+                    lastStarthour = hourRow;
+
+                // Placement uses the actual start, while the column search above uses the
+                // possibly earlier planned start.
+                hourRow = (int)((itemStart - this.startTime).TotalHours);
+                string s = p.Title;
+                if (p.SubTitle != "")
                 {
-	                hourColumn = (int)(dt - this.startTime).TotalHours;
-	                if (hourColumn < lastStarthour)
-	                    lastStarthour = hourColumn;
-	
-	                {
-	                	// Placement uses the actual start, while the column search above uses the
-	                	// possibly earlier planned start.
-	                	hourColumn = (int)((itemStart - this.startTime).TotalHours);
-	                    string s = p.Title;
-                        if (p.SubTitle != "")
+                    if (p.SubTitle.Substring(0, 1) == "^")
+                    {
+                        s = p.SubTitle.Substring(1);
+                    }
+                    else
+                    {
+                        if (p.Count != "")
                         {
-                            if (p.SubTitle.Substring(0, 1) == "^")
-                            {
-                                s = p.SubTitle.Substring(1);
-                            }
-                            else
-                            {
-                                if (p.Count != "")
-                                {
-                                    s = s + " #" + p.Count.ToString();
-                                }
-                                s = s + " " + p.SubTitle;
-                            }
+                            s = s + " #" + p.Count;
                         }
-                        else if (p.Count != "")
-                        {
-                            s = s + " #" + p.Count.ToString();
-                        }
-                        if (p.ChName != "")
-                        {
-                            s = s + "(" + p.ChName + ")";
-                        }
-                        if (p.ProgComment != "")
-                        {
-                            // A leading "!" on the comment is dropped from the list text; the
-                            // tooltip shows the comment unchanged.
-                            if (p.ProgComment[0] == '!')
-                            {
-                                s = s + " " + p.ProgComment.Substring(1);
-                            }
-                            else
-                            {
-                                s = s + " " + p.ProgComment;
-                            }
-                        }
-                        TimeSpan dlen = p.EdTime - itemStart;
-	                    ProgViewItem pvi = new ProgViewItem(row, hourColumn, itemStart.Minute, Convert.ToInt32(dlen.TotalMinutes), s, Color.Empty,p);
-	                    if (p.EdTime > maxEntTime)
-	                        maxEntTime = p.EdTime;
-	                    List.Add(pvi);
-	               }
-				}
+                        s = s + " " + p.SubTitle;
+                    }
+                }
+                else if (p.Count != "")
+                {
+                    s = s + " #" + p.Count;
+                }
+                if (p.ChName != "")
+                {
+                    s = s + "(" + p.ChName + ")";
+                }
+                if (p.ProgComment != "")
+                {
+                    // A leading "!" on the comment is dropped from the list text; the
+                    // tooltip shows the comment unchanged.
+                    if (p.ProgComment[0] == '!')
+                    {
+                        s = s + " " + p.ProgComment.Substring(1);
+                    }
+                    else
+                    {
+                        s = s + " " + p.ProgComment;
+                    }
+                }
+                TimeSpan dlen = p.EdTime - itemStart;
+                ProgViewItem pvi = new ProgViewItem(column, hourRow, itemStart.Minute, Convert.ToInt32(dlen.TotalMinutes), s, Color.Empty,p);
+                if (p.EdTime > maxEndTime)
+                    maxEndTime = p.EdTime;
+                List.Add(pvi);
 				
             }
             // The last group is never closed inside the loop, so once any programme was placed
@@ -652,28 +647,28 @@ namespace AlsaLor
             if (List.Count != 0)
             {
                 //最後の時間
-                hourColumn = (int)(maxEntTime.AddMilliseconds(-1) - this.startTime).TotalHours;
-                for (hourcol = lastStarthour; hourcol <= hourColumn && hourcol < hourColumns.Length; hourcol++)
+                hourRow = (int)(maxEndTime.AddMilliseconds(-1) - this.startTime).TotalHours;
+                for (hour = lastStarthour; hour <= hourRow && hour < hourColumns.Length; hour++)
                 {
-                    if (hourColumns[hourcol] < maxColumn + 1)
+                    if (hourColumns[hour] < maxColumn + 1)
                     {
-                        hourColumns[hourcol] = maxColumn + 1;
+                        hourColumns[hour] = maxColumn + 1;
                     }
                 }
             }
-            float hourHeight0 = 0;
+            float rowTop = 0;
             // Cumulative row tops; the last entry is the total content height and becomes the
             // scroll maximum.
             for (i = 0; i < hourPos.Length; i++)
             {
-                hourPos[i] = hourHeight0;
+                hourPos[i] = rowTop;
                 if (hourColumns[i] > 0)
                 {
-                    hourHeight0 += this.hourHeight;
+                    rowTop += this.hourHeight;
                 }
                 else
                 {
-                    hourHeight0 += this.hourNullHeight;
+                    rowTop += this.hourNullHeight;
                 }
             }
             
@@ -728,7 +723,7 @@ namespace AlsaLor
 
         public void AutoScroll()
         {
-            int hourScale = DateTime.Now.Hour - 5;
+            int hourScale = DateTime.Now.Hour - StartHour;
             if (hourScale < 0)
                 hourScale += 24;
 
