@@ -8,8 +8,6 @@ using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.Drawing.Drawing2D;
 
-using System.Security.Cryptography;
-
 using PeldeNo;
 
 namespace AlsaLor
@@ -26,7 +24,7 @@ namespace AlsaLor
         private float dateStrMaxWidth;
         private float titleStrMaxWidth;
 
-        private Font smallFont;
+        private Font nowFont;
         /// <summary>
         /// Text colour for programmes on air now and, in the alert list, for messages no more than
         /// a minute old.
@@ -293,7 +291,7 @@ namespace AlsaLor
         {
             float X = 0, Y;
 
-            Brush bsBack = new SolidBrush(this.ForeColor);
+            Brush bsFore = new SolidBrush(this.ForeColor);
             Brush bsNear = new SolidBrush(this.NearColor);
             Brush bsNow = new SolidBrush(this.NowColor);
 
@@ -326,7 +324,7 @@ namespace AlsaLor
                 }
                 else
                 {
-                    bsColor = bsBack;
+                    bsColor = bsFore;
                 }
 
                 g.DrawString(str, this.Font, bsColor, r);
@@ -336,7 +334,7 @@ namespace AlsaLor
             // minus LineSpace.
             Y -= LineSpace;
 
-            bsBack.Dispose();
+            bsFore.Dispose();
             bsNow.Dispose();
             bsNear.Dispose();
 
@@ -348,16 +346,16 @@ namespace AlsaLor
             float Y = 0;
             string leftStr, dateStr, titleStr;
             SizeF sz;
-            Font f2 = null;
+            Font lineFont = null;
             DateTime dtNow = DateTime.Now;
             int OldDayType = -1;
             bool enableNewLine;
             TimeSpan tsRemain;
-            StringFormat sfRightAns = new StringFormat();
+            StringFormat sfRightAlign = new StringFormat();
             // Programmes are split into on air, before 05:00 tomorrow and later, and a rule is
             // drawn between groups.
             DateTime dtTomorrow5time = AlsazaCalAg.TimeToStartTime(DateTime.Now).AddDays(1);
-            sfRightAns.Alignment = StringAlignment.Far;
+            sfRightAlign.Alignment = StringAlignment.Far;
 
             Brush bsFill = new SolidBrush(Color.FromArgb((int)(255 * this.BackOpacity), this.BackColor.R, this.BackColor.G, this.BackColor.B));
             g.FillRectangle(bsFill, new Rectangle(0, 0, this.Width, this.Height));
@@ -366,7 +364,7 @@ namespace AlsaLor
             g.DrawRectangle(Pens.Black, 0, 0, this.Width - 1, this.Height - 1);	// 枠
 
             Y = Margin;
-            Brush bsBack = new SolidBrush(this.ForeColor);
+            Brush bsFore = new SolidBrush(this.ForeColor);
             Brush bsNow = new SolidBrush(this.NowColor);
             Brush bsNear = new SolidBrush(this.NearColor);
             Pen penLine = new Pen(this.ForeColor);
@@ -386,9 +384,9 @@ namespace AlsaLor
                     // drawn yet.
                     enableNewLine = (OldDayType != -1 && OldDayType != 0);
                     OldDayType = 0;
-                    // Programmes on air use smallFont, which ShowPopup makes bold from the form
+                    // Programmes on air use nowFont, which ShowPopup makes bold from the form
                     // font.
-                    f2 = smallFont;
+                    lineFont = nowFont;
                     bsColor = bsNow;
                 }
                 else
@@ -400,20 +398,20 @@ namespace AlsaLor
                     }
                     else
                     {
-                        bsColor = bsBack;
+                        bsColor = bsFore;
                     }
 
                     if (i.StTime < dtTomorrow5time)
                     {
                         enableNewLine = (OldDayType != -1 && OldDayType != 1);
                         OldDayType = 1;
-                        f2 = this.Font;
+                        lineFont = this.Font;
                     }
                     else
                     {
                         enableNewLine = (OldDayType != -1 && OldDayType != 2);
                         OldDayType = 2;
-                        f2 = this.Font;
+                        lineFont = this.Font;
                     }
                 }
                 if (enableNewLine)	// 時間的に空白の部分があったら
@@ -421,19 +419,19 @@ namespace AlsaLor
                     g.DrawLine(penLine, 4, Y, this.Width - 8, Y);
                     Y += 6;
                 }
-                sz = g.MeasureString(leftStr, f2);
+                sz = g.MeasureString(leftStr, lineFont);
                 if (sz.Width > this.leftStrMaxWidth)
                 {
                     this.leftStrMaxWidth = sz.Width;
                 }
 
-                sz = g.MeasureString(dateStr, f2);
+                sz = g.MeasureString(dateStr, lineFont);
                 if (sz.Width > this.dateStrMaxWidth)
                 {
                     this.dateStrMaxWidth = sz.Width;
                 }
 
-                sz = g.MeasureString(titleStr, f2);
+                sz = g.MeasureString(titleStr, lineFont);
                 if (sz.Width > this.titleStrMaxWidth)
                 {
                     this.titleStrMaxWidth = sz.Width;
@@ -441,19 +439,19 @@ namespace AlsaLor
 
                 // Columns line up using the widest width seen so far, which is why CalcWindowSize
                 // measures every row before the window is painted.
-                g.DrawString(leftStr, f2, bsColor, 4f + this.leftStrMaxWidth, Y, sfRightAns);
-                g.DrawString(dateStr, f2, bsColor, 4f + this.leftStrMaxWidth + 4f, Y);
-                g.DrawString(titleStr, f2, bsColor, 4f + this.leftStrMaxWidth + 4f + this.dateStrMaxWidth + 6f, Y);
+                g.DrawString(leftStr, lineFont, bsColor, 4f + this.leftStrMaxWidth, Y, sfRightAlign);
+                g.DrawString(dateStr, lineFont, bsColor, 4f + this.leftStrMaxWidth + 4f, Y);
+                g.DrawString(titleStr, lineFont, bsColor, 4f + this.leftStrMaxWidth + 4f + this.dateStrMaxWidth + 6f, Y);
                 // Y steps by the height of the title string, the last one measured.
-                Y += sz.Height + 4f;
+                Y += sz.Height + LineSpace;
             }
-            Y -= 4;
+            Y -= LineSpace;
 
-            bsBack.Dispose();
+            bsFore.Dispose();
             bsNow.Dispose();
             bsNear.Dispose();
             penLine.Dispose();
-            sfRightAns.Dispose();
+            sfRightAlign.Dispose();
 
             return new Size((int)(Margin + this.leftStrMaxWidth + 4f + this.dateStrMaxWidth + 4f + this.titleStrMaxWidth + Margin), (int)Y + this.Margin);
         }
@@ -471,25 +469,26 @@ namespace AlsaLor
 
         public void ShowPopup()
         {
-            // The previous smallFont is disposed before a new one is made from the current form
+            // The previous nowFont is disposed before a new one is made from the current form
             // font, so font changes take effect.
-            if (this.smallFont != null) this.smallFont.Dispose();
+            if (this.nowFont != null) this.nowFont.Dispose();
             if (this.Font.Bold == false)
             {
-                this.smallFont = new Font(Font.Name, Font.Size, System.Drawing.FontStyle.Bold);
+                this.nowFont = new Font(Font.Name, Font.Size, System.Drawing.FontStyle.Bold);
             }
             else
             {
-                this.smallFont = new Font(Font.Name, Font.Size);
+                this.nowFont = new Font(Font.Name, Font.Size);
             }
 
             // The window size must be worked out before it is placed, since the corner positions
             // depend on it.
-            Size i = CalcWindowSize();
+            Size windowSize = CalcWindowSize();
 
             int winposX, winposY;
 
-            int Width = i.Width, Height = i.Height; const int POP_MARGIN = 4;
+            int Width = windowSize.Width, Height = windowSize.Height; const int POP_MARGIN = 4;
+            Rectangle r = Screen.PrimaryScreen.WorkingArea;
             switch (this.PopupLoc)
             {
                 case PopupLocation.LeftUp:
@@ -497,26 +496,21 @@ namespace AlsaLor
                     break;
 
                 case PopupLocation.RightUp:
-                    Rectangle r = Screen.PrimaryScreen.WorkingArea;
                     winposX = r.Right - Width - POP_MARGIN;
                     winposY = POP_MARGIN;
                     break;
                 case PopupLocation.LeftDown:
                     winposX = POP_MARGIN;
-                    Rectangle r2 = Screen.PrimaryScreen.WorkingArea;
-                    winposY = r2.Bottom - Height - POP_MARGIN;
+                    winposY = r.Bottom - Height - POP_MARGIN;
                     break;
                 case PopupLocation.Center:
-                    Rectangle r3 = Screen.PrimaryScreen.WorkingArea;
                     // Equal to (Right - Width) / 2, centring the window on the working area.
-                    winposX = (r3.Right + Width) / 2 - Width;
-                    Rectangle r4 = Screen.PrimaryScreen.WorkingArea;
-                    winposY = (r4.Bottom + Height) / 2 - Height;
+                    winposX = (r.Right + Width) / 2 - Width;
+                    winposY = (r.Bottom + Height) / 2 - Height;
                     break;
                 default:
-                    Rectangle r5 = Screen.PrimaryScreen.WorkingArea;
-                    winposX = r5.Right - Width - POP_MARGIN;
-                    winposY = Screen.PrimaryScreen.WorkingArea.Bottom - Height - POP_MARGIN;
+                    winposX = r.Right - Width - POP_MARGIN;
+                    winposY = r.Bottom - Height - POP_MARGIN;
                     break;
             }
 
