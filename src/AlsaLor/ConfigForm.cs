@@ -896,10 +896,10 @@ namespace AlsaLor
 			fontSmooth.Checked = owner.Settings.FontSmooth;
 			// Modifier bits: Alt 1, Ctrl 2, Shift 4, Windows 8. Ctrl+Shift, for example, is stored
 			// as 6.
-			hotKeyAlt.Checked = (owner.Settings.PopupHotKeyMod & 1) != 0;
-			hotKeyShift.Checked = (owner.Settings.PopupHotKeyMod & 4) != 0;
-			hotKeyCtrl.Checked = (owner.Settings.PopupHotKeyMod & 2) != 0;
-			hotKeyWin.Checked = (owner.Settings.PopupHotKeyMod & 8) != 0;
+			hotKeyAlt.Checked = (owner.Settings.PopupHotKeyMod & (int)HotKeyModifers.Alt) != 0;
+			hotKeyShift.Checked = (owner.Settings.PopupHotKeyMod & (int)HotKeyModifers.Shift) != 0;
+			hotKeyCtrl.Checked = (owner.Settings.PopupHotKeyMod & (int)HotKeyModifers.Control) != 0;
+			hotKeyWin.Checked = (owner.Settings.PopupHotKeyMod & (int)HotKeyModifers.Windows) != 0;
 			// The key is stored as a character code, so 65 shows as "A". If the resulting text is
 			// empty, the list falls back to its first entry.
 			hotKeyKey.Text = ((char)owner.Settings.PopupHotKey).ToString();
@@ -1009,10 +1009,10 @@ namespace AlsaLor
 				// Uses the same bit layout as the load step, so Alt 1, Ctrl 2, Shift 4, Windows 8.
 				// Shift+Alt gives 5.
 				owner.Settings.PopupHotKeyMod =
-					(hotKeyAlt.Checked ? 1 : 0) |
-					(hotKeyShift.Checked ? 4 : 0) |
-					(hotKeyCtrl.Checked ? 2 : 0) |
-					(hotKeyWin.Checked ? 8 : 0);
+					(hotKeyAlt.Checked ? (int)HotKeyModifers.Alt : 0) |
+					(hotKeyShift.Checked ? (int)HotKeyModifers.Shift : 0) |
+					(hotKeyCtrl.Checked ? (int)HotKeyModifers.Control : 0) |
+					(hotKeyWin.Checked ? (int)HotKeyModifers.Windows : 0);
 				try
 				{
 					// Stores the code of the first character of the selected text, and 0 for the
@@ -1046,10 +1046,10 @@ namespace AlsaLor
 				lock (owner.Settings.Servers)
 				{
 					System.Collections.ArrayList servers = new System.Collections.ArrayList();
-					foreach (System.Windows.Forms.ListViewItem ary in serverList.Items)
+					foreach (System.Windows.Forms.ListViewItem lvi in serverList.Items)
 					{
 						ServerInfo si = new ServerInfo();
-						si.Url = ary.Text.Trim();
+						si.Url = lvi.Text.Trim();
 						foreach (ServerInfo s in owner.Settings.Servers)
 						{
 							if (si.Url == s.Url)
@@ -1122,7 +1122,7 @@ namespace AlsaLor
 		/// </summary>
 		private int ColorToInt(System.Drawing.Color c)
 		{
-			return (int)((c.B << 16) | (c.G << 8) | c.R);
+			return (c.B << 16) | (c.G << 8) | c.R;
 		}
 		private ColorDialog CreateColorDialog()
 		{
@@ -1209,7 +1209,7 @@ namespace AlsaLor
 			e.Graphics.DrawString(cs.Caption, e.Font, tb, rc);
 			tb.Dispose();
 			System.Drawing.Brush swatch = new System.Drawing.SolidBrush(cs.Value);
-			e.Graphics.FillRectangle(swatch, new RectangleF(e.Bounds.Right - 48 + 1, e.Bounds.Top + 1, 48 - 2, e.Bounds.Height - 2));
+			e.Graphics.FillRectangle(swatch, new RectangleF(e.Bounds.Right - boxWidth + 1, e.Bounds.Top + 1, boxWidth - 2, e.Bounds.Height - 2));
 			swatch.Dispose();
 		}
 
