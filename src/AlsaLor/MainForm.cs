@@ -553,13 +553,13 @@ namespace AlsaLor
 				if (popupWindow.Visible)
 					popupWindow.Hide();
 				else
-					ShowPopup2(popupWindow, ar);
+					ShowPopupWindow(popupWindow, ar);
 			}
 			else
-				ShowPopup2(popupWindow, ar);
+				ShowPopupWindow(popupWindow, ar);
 		}
 
-		private void ShowPopup2(PopupForm wnd, ArrayList ar)
+		private void ShowPopupWindow(PopupForm wnd, ArrayList ar)
 		{
 			// The tray toggle only mutes showing. The sounds played by callers are not gated by
 			// it.
@@ -614,14 +614,14 @@ namespace AlsaLor
 					alertWindow.Hide();
 				else
 				{
-					ShowPopup2(alertWindow, alertList);
+					ShowPopupWindow(alertWindow, alertList);
 					if (sound && Settings.PlaySound)
 						PeldeNo.Syoboi.PlaySound(Settings.SoundAlert, false);
 				}
 			}
 			else
 			{
-				ShowPopup2(alertWindow, alertList);
+				ShowPopupWindow(alertWindow, alertList);
 				if (sound && Settings.PlaySound)
 					PeldeNo.Syoboi.PlaySound(Settings.SoundAlert, false);
 			}
@@ -638,11 +638,9 @@ namespace AlsaLor
 			ArrayList ret = new ArrayList();
 			lock (cal.Progs)
 			{
-				ProgItem pi;
 				DateTime now = DateTime.Now.ToLocalTime();
-				foreach (ProgItem pi2 in cal.Progs)
+				foreach (ProgItem pi in cal.Progs)
 				{
-					pi = pi2;
 					if (now < pi.EdTime)
 					{
 						TimeSpan t = pi.StTime - now;
@@ -678,8 +676,6 @@ namespace AlsaLor
 			ColorSettings c = Settings.Colors;
 
 			System.Xml.XmlDocument xdoc = new System.Xml.XmlDocument();
-
-			xdoc = new System.Xml.XmlDocument();
 			xdoc.AppendChild(xdoc.CreateXmlDeclaration("1.0", "", ""));
 			XmlElement xe = xdoc.CreateElement("AlsazaCalPop");
 			xdoc.AppendChild(xe);
@@ -734,8 +730,6 @@ namespace AlsaLor
 			PeldeNo.Syoboi.WriteXmlFromObj(xdoc, xe2, "WindowPos", Location);
 			PeldeNo.Syoboi.WriteXmlFromObj(xdoc, xe2, "WindowSize", Size);
 			xe.AppendChild(xe2);
-
-			xe2 = xdoc.CreateElement("test");
 
 			xe2 = xdoc.CreateElement("Servers");
 			lock (Settings.Servers)
