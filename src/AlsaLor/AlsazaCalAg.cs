@@ -332,8 +332,7 @@ namespace AlsaLor
         {
             // The string must have at least 14 digits; a shorter one throws, which UpdateProgs_sub
             // turns into a failed parse.
-            DateTime dt = new DateTime(Convert.ToInt32(str.Substring(0, 4)), Convert.ToInt32(str.Substring(4, 2)), Convert.ToInt32(str.Substring(6, 2)), Convert.ToInt32(str.Substring(8, 2)), Convert.ToInt32(str.Substring(10, 2)), Convert.ToInt32(str.Substring(12, 2)));
-            return dt;
+            return new DateTime(Convert.ToInt32(str.Substring(0, 4)), Convert.ToInt32(str.Substring(4, 2)), Convert.ToInt32(str.Substring(6, 2)), Convert.ToInt32(str.Substring(8, 2)), Convert.ToInt32(str.Substring(10, 2)), Convert.ToInt32(str.Substring(12, 2)));
         }
         #endregion
 

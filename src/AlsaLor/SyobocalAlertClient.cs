@@ -104,7 +104,7 @@ namespace AlsaLor
             int recv;       // 受信データバイト数
             int i;
 
-            IPEndPoint ipepLocal;
+            IPEndPoint ipepServer;
             Socket s = null;
 
             while (true)
@@ -112,8 +112,8 @@ namespace AlsaLor
                 try
                 {
                     s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    ipepLocal = new IPEndPoint(Dns.Resolve("cal.syoboi.jp").AddressList[0], 8004);
-                    s.Connect(ipepLocal);
+                    ipepServer = new IPEndPoint(Dns.Resolve("cal.syoboi.jp").AddressList[0], 8004);
+                    s.Connect(ipepServer);
                     // A 6-second receive timeout keeps Receive from blocking for ever so the
                     // 90-second idle check below can run.
                     s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 6000);
@@ -126,28 +126,28 @@ namespace AlsaLor
                     int tickStart = Environment.TickCount;
                     while (true)
                     {
-                        int et = Environment.TickCount - tickStart;
+                        int elapsed = Environment.TickCount - tickStart;
                         // If no data has come for 90 seconds, or TickCount wrapped so the
                         // difference went negative, the connection is dropped and reopened.
-                        if (et < 0 || et > 90000)
+                        if (elapsed < 0 || elapsed > 90000)
                         {
                             break;
                         }
                         try
                         {
-                            int ea = bufsize - idx;
+                            int readSize = bufsize - idx;
                             if (s.Available == 0)
                             {
                                 // With nothing waiting, one byte is asked for so Receive blocks
                                 // until data or the timeout.
-                                ea = 1;
+                                readSize = 1;
                             }
-                            else if (ea > s.Available)
+                            else if (readSize > s.Available)
                             {
-                                ea = s.Available;
+                                readSize = s.Available;
                             }
 
-                            recv = s.Receive(buf, idx, ea, System.Net.Sockets.SocketFlags.None);
+                            recv = s.Receive(buf, idx, readSize, System.Net.Sockets.SocketFlags.None);
                         }
                         catch (SocketException e)
                         {

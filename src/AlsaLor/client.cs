@@ -103,7 +103,6 @@ namespace AlsaLor
 			// Known colours follow the current Windows theme, so the default popup text and
 			// background track the system while the graph colours are fixed.
 			Color WindowTextColor = Color.FromKnownColor(KnownColor.WindowText);
-			Color WindowColor = Color.FromKnownColor(KnownColor.Window);
 			Color InfoColor = Color.FromKnownColor(KnownColor.Info);
 
 			GraphBackColor = new ColorSetting(Color.FromArgb(255, 255, 255), "グラフ 背景色");
@@ -403,7 +402,7 @@ namespace PeldeNo
 
 			try {
 				// このメッセージをトレースログに残す
-				System.Diagnostics.Trace.WriteLine(("GetWebPage: " + url));
+				System.Diagnostics.Trace.WriteLine("GetWebPage: " + url);
 				// ページの文字列を初期化
 				page = "";
 				// 新しいリクエストを作成

@@ -34,19 +34,19 @@ namespace PeldeNo
                 string param = match.Groups[1].Value;
                 // エンコーディングは関係なく、(バイト配列上)1バイトづつのコピー＆変換
                 byte[] bRet = System.Text.Encoding.Default.GetBytes( param );
-                int wk = 0;
+                int srcInd = 0;
                 int retInd = 0;
                 // The loop runs over the character count, which only lines up with the byte
                 // indexes when every character is one byte in the default encoding.
-                for ( wk = 0 ; wk < param.Length ; wk ++ )
+                for ( srcInd = 0 ; srcInd < param.Length ; srcInd ++ )
                 {
-                    if ( bRet[ wk ] == '%' )
+                    if ( bRet[ srcInd ] == '%' )
                     {
                         // '%ＸＸ'を機種依存文字(１バイトコード等も含む)に変換し	
-                        bRet[ retInd ] = System.Convert.ToByte( param.Substring( wk + 1 , 2 ) , 16 );
-                        wk += 2;
+                        bRet[ retInd ] = System.Convert.ToByte( param.Substring( srcInd + 1 , 2 ) , 16 );
+                        srcInd += 2;
                     }
-                    else if ( bRet[ wk ] == '+' )
+                    else if ( bRet[ srcInd ] == '+' )
                     {
                         // '+'を半角スペースに変換する
                         bRet[ retInd ] = (byte) ' ';
@@ -54,7 +54,7 @@ namespace PeldeNo
                     else
                     {
                         // '%'と'+'以外はそのままコピー
-                        bRet[ retInd ] = bRet[ wk ];
+                        bRet[ retInd ] = bRet[ srcInd ];
                     }
                     retInd++;
                 }
